@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using StreamDeckNative;
+using Xunit;
+
+namespace StreamDeckNative.Tests
+{
+    public class MainFormTests
+    {
+        // Builds the form as Main does; under Mono the WebView2 runtime is missing and the
+        // constructor shows its error box modally, which the timer closes.
+        private static MainForm NewForm()
+        {
+            var closer = new Timer { Interval = 200 };
+            closer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms)
+                {
+                    if (!(f is MainForm)) { f.Close(); return; }
+                }
+            };
+            closer.Start();
+            try { return new MainForm("http://localhost:5600/remote.html"); }
+            finally { closer.Dispose(); }
+        }
+
+        private static int AuthPort(MainForm form)
+        {
+            return (int)typeof(MainForm).GetField("authPort", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        private static string Get(int port, string query)
+        {
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                return client.DownloadString($"http://127.0.0.1:{port}/?{query}");
+            }
+        }
+
+        [Fact]
+        public void SignInCallbackAnswersSuccessWithEncodedUserOrTheError()
+        {
+            using (var form = NewForm())
+            {
+                int port = AuthPort(form);
+                Assert.InRange(port, 56780, 56799);
+
+                string ok = Get(port, "token=t1&user=" + Uri.EscapeDataString("ana<b>"));
+                Assert.Contains("Sesión de Twitch Iniciada", ok);
+                Assert.Contains("@ana&lt;b&gt;", ok);
+
+                string failed = Get(port, "error=access_denied");
+                Assert.Contains("No se pudo completar el inicio", failed);
+                Assert.Contains("access_denied", failed);
+            }
+        }
+
+        [Fact]
+        public void SignInListenerSkipsABusyPort()
+        {
+            var busy = new TcpListener(IPAddress.Loopback, 0);
+            for (int port = 56780; port <= 56799; port++)
+            {
+                try { busy = new TcpListener(IPAddress.Loopback, port); busy.Start(); break; }
+                catch (SocketException) { }
+            }
+            try
+            {
+                using (var form = NewForm())
+                {
+                    int port = AuthPort(form);
+                    Assert.NotEqual(((IPEndPoint)busy.LocalEndpoint).Port, port);
+                    Assert.Contains("@ana", Get(port, "token=t&user=ana"));
+                }
+            }
+            finally { busy.Stop(); }
+        }
+
+        [Fact]
+        public void F11MakesTheFormBorderlessAndGivesTheBorderBack()
+        {
+            using (var form = NewForm())
+            {
+                MethodInfo keyDown = typeof(MainForm).GetMethod("MainForm_KeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
+
+                keyDown.Invoke(form, new object[] { form, new KeyEventArgs(Keys.F11) });
+                Assert.Equal(FormBorderStyle.None, form.FormBorderStyle);
+
+                keyDown.Invoke(form, new object[] { form, new KeyEventArgs(Keys.F11) });
+                Assert.Equal(FormBorderStyle.Sizable, form.FormBorderStyle);
+            }
+        }
+
+        [Fact]
+        public void ClosingHidesToTheTrayAndRealExitEnds()
+        {
+            var form = NewForm();
+            form.Show();
+
+            form.Close();
+            Assert.False(form.Visible);
+            Assert.False(form.IsDisposed);
+
+            form.RealExit();
+            Assert.True(form.IsDisposed);
+        }
+
+        [Fact]
+        public void EmbeddedLoaderIsWrittenBackOnlyWhenMissing()
+        {
+            string loader = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebView2Loader.dll");
+            byte[] packaged;
+            using (Stream res = typeof(MainForm).Assembly.GetManifestResourceStream("WebView2Loader.dll"))
+            using (var copy = new MemoryStream())
+            {
+                Assert.NotNull(res);
+                res.CopyTo(copy);
+                packaged = copy.ToArray();
+            }
+
+            File.Delete(loader);
+            MainForm.EnsureEmbeddedDependencies();
+            Assert.Equal(packaged, File.ReadAllBytes(loader));
+
+            File.WriteAllText(loader, "kept");
+            MainForm.EnsureEmbeddedDependencies();
+            Assert.Equal("kept", File.ReadAllText(loader));
+            File.Delete(loader);
+        }
+    }
+}
