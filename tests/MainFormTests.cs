@@ -63,10 +63,10 @@ namespace StreamDeckNative.Tests
         [Fact]
         public void SignInListenerSkipsABusyPort()
         {
-            var busy = new TcpListener(IPAddress.Loopback, 0);
-            for (int port = 56780; port <= 56799; port++)
+            TcpListener busy = null;
+            for (int port = 56780; busy == null && port <= 56799; port++)
             {
-                try { busy = new TcpListener(IPAddress.Loopback, port); busy.Start(); break; }
+                try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); busy = l; }
                 catch (SocketException) { }
             }
             try
