@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
-using StreamDeckNative;
 using Xunit;
 
 namespace StreamDeckNative.Tests
