@@ -543,6 +543,8 @@ namespace StreamDeckNative
 
         private static void LaunchExternalBrowser(string url)
         {
+            Uri target;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out target) || (target.Scheme != Uri.UriSchemeHttp && target.Scheme != Uri.UriSchemeHttps)) return;
             try
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
