@@ -515,7 +515,7 @@ namespace StreamDeckNative
             if (Uri.TryCreate(uri, UriKind.Absolute, out parsed))
             {
                 string host = parsed.Host.ToLower();
-                if (host != "studio-server.example" && host != "localhost" && host != "127.0.0.1")
+                if (host != "studio-server.example" && host != "localhost" && host != "127.0.0.1" && !string.Equals(parsed.GetLeftPart(UriPartial.Authority), currentBaseServer, StringComparison.OrdinalIgnoreCase))
                 {
                     e.Cancel = true;
                     LaunchExternalBrowser(uri);
