@@ -601,7 +601,7 @@ namespace StreamDeckNative
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (!isReallyExiting)
+            if (!isReallyExiting && e.CloseReason != CloseReason.WindowsShutDown)
             {
                 e.Cancel = true;
                 this.Hide();

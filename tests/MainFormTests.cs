@@ -105,8 +105,12 @@ namespace StreamDeckNative.Tests
             Assert.False(form.Visible);
             Assert.False(form.IsDisposed);
 
+            var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { shutdown });
+
             form.RealExit();
             Assert.True(form.IsDisposed);
+            Assert.False(shutdown.Cancel);
         }
 
         [Fact]
