@@ -183,7 +183,10 @@ namespace StreamDeckNative
                 authListenerThread.IsBackground = true;
                 authListenerThread.Start();
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"No se pudo abrir el puerto {authPort} para el inicio de sesión con Twitch: {ex.Message}", "Stream Deck Studio", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private int FindAvailablePort(int startPort, int endPort)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -11,16 +12,19 @@ namespace StreamDeckNative.Tests
 {
     public class MainFormTests
     {
+        private static int dialogsClosed;
+
         // Builds the form as Main does; under Mono the WebView2 runtime is missing and the
-        // constructor shows its error box modally, which the timer closes.
+        // constructor shows its error box modally, which the timer closes and counts.
         private static MainForm NewForm()
         {
+            dialogsClosed = 0;
             var closer = new Timer { Interval = 200 };
             closer.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms)
                 {
-                    if (!(f is MainForm)) { f.Close(); return; }
+                    if (!(f is MainForm)) { f.Close(); dialogsClosed++; return; }
                 }
             };
             closer.Start();
@@ -60,24 +64,35 @@ namespace StreamDeckNative.Tests
         }
 
         [Fact]
-        public void SignInListenerSkipsABusyPort()
+        public void SignInListenerSkipsABusyPortAndSaysWhenAllAreBusy()
         {
-            TcpListener busy = null;
-            for (int port = 56780; busy == null && port <= 56799; port++)
+            var busy = new List<TcpListener>();
+            Action<int> holdPorts = count =>
             {
-                try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); busy = l; }
-                catch (SocketException) { }
-            }
+                for (int port = 56780; busy.Count < count && port <= 56799; port++)
+                {
+                    try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); busy.Add(l); }
+                    catch (SocketException) { }
+                }
+            };
+            holdPorts(1);
             try
             {
                 using (var form = NewForm())
                 {
                     int port = AuthPort(form);
-                    Assert.NotEqual(((IPEndPoint)busy.LocalEndpoint).Port, port);
+                    Assert.NotEqual(((IPEndPoint)busy[0].LocalEndpoint).Port, port);
                     Assert.Contains("@ana", Get(port, "token=t&user=ana"));
                 }
+
+                // With every port busy the listener can't start: its error box comes before the WebView2 one
+                holdPorts(20);
+                using (NewForm())
+                {
+                    Assert.Equal(2, dialogsClosed);
+                }
             }
-            finally { busy.Stop(); }
+            finally { busy.ForEach(l => l.Stop()); }
         }
 
         [Fact]
