@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -736,10 +737,11 @@ namespace StreamDeckNative
                 try
                 {
                     string json = File.ReadAllText(configPath);
-                    int serverIdx = json.IndexOf("\"serverUrl\":\"");
+                    Match server = Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"");
+                    int serverIdx = server.Success ? server.Index : -1;
                     if (serverIdx != -1)
                     {
-                        int start = serverIdx + 13;
+                        int start = serverIdx + server.Length;
                         int end = json.IndexOf("\"", start);
                         if (end > start)
                         {
