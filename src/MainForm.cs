@@ -196,9 +196,9 @@ namespace StreamDeckNative
             {
                 try
                 {
-                    TcpListener l = new TcpListener(IPAddress.Loopback, port);
-                    l.Start();
-                    l.Stop();
+                    TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+                    listener.Start();
+                    listener.Stop();
                     return port;
                 }
                 catch { continue; }

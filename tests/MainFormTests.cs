@@ -71,7 +71,7 @@ namespace StreamDeckNative.Tests
             {
                 for (int port = 56780; busy.Count < count && port <= 56799; port++)
                 {
-                    try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); busy.Add(l); }
+                    try { var listener = new TcpListener(IPAddress.Loopback, port); listener.Start(); busy.Add(listener); }
                     catch (SocketException) { }
                 }
             };
