@@ -738,10 +738,9 @@ namespace StreamDeckNative
                 {
                     string json = File.ReadAllText(configPath);
                     Match server = Regex.Match(json, "\"serverUrl\"\\s*:\\s*\"");
-                    int serverIdx = server.Success ? server.Index : -1;
-                    if (serverIdx != -1)
+                    if (server.Success)
                     {
-                        int start = serverIdx + server.Length;
+                        int start = server.Index + server.Length;
                         int end = json.IndexOf("\"", start);
                         if (end > start)
                         {
